@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 // args: <setupId> <launcherPath> <oldPid>
 // exit: 0 = ok, 1 = args ผิด, 2 = oldPid ไม่ถูก, 3 = setup หาย, 4 = error อื่น
 namespace Updater {
@@ -16,7 +17,11 @@ namespace Updater {
                 try {
                     // An already-exited or unknown PID throws here; swallowing it lets the update
                     // proceed instead of returning 4.
-                    Process.GetProcessById(oldPid).WaitForExit();
+                    // Mono's WaitForExit returns at once for a process this one did not start, so
+                    // HasExited is polled instead.
+                    var oldProcess = Process.GetProcessById(oldPid);
+                    while (!oldProcess.HasExited)
+                        Thread.Sleep(100);
                 }
                 catch {
                 }

@@ -217,7 +217,7 @@ FROM zestaw_etykieta";
         {
             // This returns every column of the table, while the list version reads only six of
             // them. Both keep only rows with is_active = 1.
-            const string sql = @"SELECT * FROM label_presets WHERE is_active = 1 ORDER BY name;";
+            const string sql = @"SELECT * FROM label_presets WHERE is_active = 1 ORDER BY nazwa;";
 
             using var conn = new MySqlConnection(_connStr);
             using var cmd = new MySqlCommand(sql, conn);

@@ -4,6 +4,7 @@ using System.Text.Json;
 using System.Xml.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using Etykieta.Services.Interfaces;
 
 namespace Etykieta.Services
 {
@@ -11,7 +12,7 @@ namespace Etykieta.Services
     /// Shows, hides and labels controls found by x:Name under the root, driven by an XML or JSON
     /// layout. Names with no matching control are skipped.
     /// </summary>
-    public sealed class WpfUiManager
+    public sealed class WpfUiManager : IUIManager
     {
         private readonly FrameworkElement _root; // np. okno lub siatka
         private readonly Action<string>? _previewRenderer; // np. wizard.RenderLabelPreview
