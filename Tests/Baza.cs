@@ -17,11 +17,15 @@ namespace Etykieta.Tests
     internal static class Baza
     {
         public const string Haslo = "etykieta";
+        private static readonly string ConfigHome = Path.Combine(Path.GetTempPath(), "etykieta-testy");
+
+        // Folder ustawień SettingsService w testach
+        public static string FolderUstawien => Path.Combine(ConfigHome, "Etykieta");
 
         static Baza()
         {
             // Mono bierze ApplicationData z XDG_CONFIG_HOME: ustawienia testów nie trafiają do ~/.config
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "etykieta-testy"));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
         }
 
         public static AppSettings Ustawienia() =>

@@ -7,8 +7,6 @@ namespace Etykieta.Tests
 {
     public class UstawieniaTests
     {
-        private static string Folder => Path.Combine(Path.GetTempPath(), "etykieta-testy", "Etykieta");
-
         [Fact]
         public void Save_ZapisujeSettingsJson()
         {
@@ -21,7 +19,7 @@ namespace Etykieta.Tests
 
             ss.Save(s);
 
-            var zapisane = JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(Path.Combine(Folder, "settings.json")));
+            var zapisane = JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(Path.Combine(Baza.FolderUstawien, "settings.json")));
             Assert.Equal(JsonSerializer.Serialize(s), JsonSerializer.Serialize(zapisane));
         }
 
@@ -31,11 +29,11 @@ namespace Etykieta.Tests
             var ss = Baza.NoweUstawienia();
             ss.SaveMySqlPassword("tajne-hasło");
 
-            byte[] plik = File.ReadAllBytes(Path.Combine(Folder, "settings.sec"));
+            byte[] plik = File.ReadAllBytes(Path.Combine(Baza.FolderUstawien, "settings.sec"));
             Assert.DoesNotContain("tajne", System.Text.Encoding.UTF8.GetString(plik));
             Assert.Equal("tajne-hasło", Baza.NoweUstawienia().LoadMySqlPassword());
 
-            File.Delete(Path.Combine(Folder, "settings.sec"));
+            File.Delete(Path.Combine(Baza.FolderUstawien, "settings.sec"));
             Assert.Equal("", ss.LoadMySqlPassword());
         }
     }
