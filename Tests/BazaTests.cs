@@ -36,6 +36,8 @@ namespace Etykieta.Tests
 
             Assert.True(_db.TryOpen(out string error), error);
             Assert.Null(error);
+            // Hasło idzie połączeniem szyfrowanym (serwer z .ci/run ma TLS)
+            Assert.NotEqual("", Baza.Wykonaj(_db, "SELECT VARIABLE_VALUE FROM information_schema.SESSION_STATUS WHERE VARIABLE_NAME = 'Ssl_cipher'"));
             Assert.Equal("1.7", _db.GetWersjaBazy());
             Assert.Equal("<Layout/>", _db.GetLayout_pomoc());
         }

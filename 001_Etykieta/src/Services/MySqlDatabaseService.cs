@@ -17,8 +17,8 @@ namespace Etykieta.Services
         private string _connStr;
 
         /// <summary>
-        /// This overload sends the stored password with SSL off, whereas the one-argument overload
-        /// sends no password and prefers SSL. The port is always 3306 whatever the settings hold.
+        /// This overload sends the stored password and, like the one-argument overload (which sends
+        /// no password), prefers SSL. The port is always 3306 whatever the settings hold.
         /// </summary>
         public void Configure(AppSettings s, ISettingsService settings)
         {
@@ -36,7 +36,7 @@ namespace Etykieta.Services
                 UserID = _s.MySqlUser,
                 Password = pwd,
                 Port = 3306u,
-                SslMode = MySqlSslMode.None
+                SslMode = MySqlSslMode.Preferred
             };
 
             _connStr = b.ConnectionString;

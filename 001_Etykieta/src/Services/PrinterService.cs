@@ -40,11 +40,15 @@ namespace Etykieta.Services
 
                 File.WriteAllText(tempFile, zpl, Encoding.UTF8);
 
-                RawPrinterHelper.SendFileToPrinter(printerName, tempFile);
-
-                // Runs only when sending succeeds; if SendFileToPrinter throws, the temporary file
-                // stays on disk.
-                File.Delete(tempFile);
+                // The temporary file is deleted whether sending succeeds or throws.
+                try
+                {
+                    RawPrinterHelper.SendFileToPrinter(printerName, tempFile);
+                }
+                finally
+                {
+                    File.Delete(tempFile);
+                }
             }
             catch (Exception ex)
             {

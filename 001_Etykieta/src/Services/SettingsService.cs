@@ -22,11 +22,12 @@ namespace Etykieta.Services
         private readonly string _dir = Path.Combine(GetFolderPath(SpecialFolder.ApplicationData), "Etykieta");
 
         /// <summary>
-        /// The logger passed here is never stored, so nothing is logged until AttachLogger is
-        /// called.
+        /// The logger passed here is stored, as AttachLogger does; without one nothing is logged
+        /// until AttachLogger is called.
         /// </summary>
         public SettingsService(IEventLogger? logger = null)
         {
+            _log = logger;
             // Sets the same path as the field initializer; the folder is created once, at
             // construction.
             _dir = Path.Combine(GetFolderPath(SpecialFolder.ApplicationData), "Etykieta");

@@ -61,10 +61,10 @@ namespace Etykieta.Services
                     string gbText = ctrl.Element("GroupBoxText")?.Value ?? "";
                     // A missing or invalid Visible value means hidden, not visible.
                     bool gbVisible = bool.TryParse(ctrl.Element("GroupBoxVisible")?.Value, out var vis) && vis;
-                    // Uses the current culture, so "12.5" may fail to parse on a Polish system and
-                    // fall back to 0.
-                    double gbX = double.TryParse(ctrl.Element("GroupBoxLocationX")?.Value, out var gx) ? gx : 0;
-                    double gbY = double.TryParse(ctrl.Element("GroupBoxLocationY")?.Value, out var gy) ? gy : 0;
+                    // Parsed with the invariant culture, so "12.5" reads the same on a Polish system;
+                    // a missing or invalid value gives 0.
+                    double gbX = ToDouble(ctrl.Element("GroupBoxLocationX")?.Value, 0);
+                    double gbY = ToDouble(ctrl.Element("GroupBoxLocationY")?.Value, 0);
 
                     string tbName = ctrl.Element("TextBoxName")?.Value ?? "";
                     bool tbVisible = bool.TryParse(ctrl.Element("TextBoxVisible")?.Value, out var vis2) && vis2;
@@ -171,11 +171,12 @@ namespace Etykieta.Services
                         tb.ToolTip = f.Label ?? f.Id;
                         tb.Text = string.Empty;
 
-                        // Each call adds another handler and none are removed, so applying a
-                        // layout again adds more filters. The filter checks only the first typed
-                        // character.
+                        // The filter is removed first and added again only for a Number field, so
+                        // applying a layout again does not pile up filters. The filter checks only
+                        // the first typed character.
+                        tb.PreviewTextInput -= TylkoCyfry;
                         if (f.Type?.Equals("Number", StringComparison.OrdinalIgnoreCase) == true)
-                            tb.PreviewTextInput += (s, e) => e.Handled = !char.IsDigit(e.Text, 0);
+                            tb.PreviewTextInput += TylkoCyfry;
                     }
                 }
             }
@@ -185,6 +186,9 @@ namespace Etykieta.Services
             }
         }
         
+        private static void TylkoCyfry(object sender, System.Windows.Input.TextCompositionEventArgs e)
+            => e.Handled = !char.IsDigit(e.Text, 0);
+
         private static int ExtractNumber(string id)
         {
             if (string.IsNullOrWhiteSpace(id)) return 0;
