@@ -2,8 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
-// args: <setupId> <launcherPath> <oldPid>
-// exit: 0 = ok, 1 = args ผิด, 2 = oldPid ไม่ถูก, 3 = setup หาย, 4 = error อื่น
+// args: <setupPath> <launcherPath> <oldPid>
+// exit: 0 = ok, 1 = za mało argumentów, 2 = zły oldPid, 3 = brak pliku setup, 4 = inny błąd
 namespace Updater {
     static class Program {
         static int Main(string[] args) {
