@@ -307,7 +307,7 @@ VALUES (@l,@s,@e,@m,@d,@u,@mh,@v,@c,@ds,@lt,@r,@t,@ok,@err)";
 
             while (await reader.ReadAsync())
             {
-                var x = new LogEntry
+                var entry = new LogEntry
                 {
                     Id = reader.GetInt64(reader.GetOrdinal("id")),
                     Ts = reader.GetDateTime(reader.GetOrdinal("ts")),
@@ -322,12 +322,12 @@ VALUES (@l,@s,@e,@m,@d,@u,@mh,@v,@c,@ds,@lt,@r,@t,@ok,@err)";
                 // NULL success and elapsed_ms leave the properties unset instead of defaulting to
                 // false or 0.
                 if (!reader.IsDBNull(reader.GetOrdinal("success")))
-                    x.Success = reader.GetInt32(reader.GetOrdinal("success")) == 1;
+                    entry.Success = reader.GetInt32(reader.GetOrdinal("success")) == 1;
 
                 if (!reader.IsDBNull(reader.GetOrdinal("elapsed_ms")))
-                    x.ElapsedMs = reader.GetInt32(reader.GetOrdinal("elapsed_ms"));
+                    entry.ElapsedMs = reader.GetInt32(reader.GetOrdinal("elapsed_ms"));
 
-                result.Add(x);
+                result.Add(entry);
             }
 
             return result;

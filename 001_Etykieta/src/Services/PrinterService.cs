@@ -226,15 +226,15 @@ namespace Etykieta.Services
         {
             try
             {
-                var SaveFileDialog = new Microsoft.Win32.SaveFileDialog();
-                SaveFileDialog.Title = "Zapisz ZPL do pliku";
-                SaveFileDialog.Filter = "Pliki ZPL (*.zpl)|*.zpl|Pliki tekstowe (*.txt)|*.txt|Wszystkie pliki (*.*)|*.*";
-                SaveFileDialog.FileName = suggestedName;
+                var dialog = new SaveFileDialog();
+                dialog.Title = "Zapisz ZPL do pliku";
+                dialog.Filter = "Pliki ZPL (*.zpl)|*.zpl|Pliki tekstowe (*.txt)|*.txt|Wszystkie pliki (*.*)|*.*";
+                dialog.FileName = suggestedName;
 
-                if (SaveFileDialog.ShowDialog() == true)
+                if (dialog.ShowDialog() == true)
                 {
-                    File.WriteAllText(SaveFileDialog.FileName, zpl, Encoding.UTF8);
-                    System.Windows.MessageBox.Show("Zapisano wydruk do pliku:\n" + SaveFileDialog.FileName, "Sukces");
+                    File.WriteAllText(dialog.FileName, zpl, Encoding.UTF8);
+                    System.Windows.MessageBox.Show("Zapisano wydruk do pliku:\n" + dialog.FileName, "Sukces");
                     return true;
                 }
                 return false;
