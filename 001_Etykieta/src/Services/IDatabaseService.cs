@@ -78,7 +78,7 @@ namespace Etykieta.Services
 
 
         // Dodane dla Presets.xaml
-        List<Etykieta.Models.LabelPreset> GetLabelPresetsList();
+        List<LabelPreset> GetLabelPresetsList();
         /// <summary>
         /// The same presets as a DataTable, for binding to a grid; GetLabelPresetsList returns them
         /// as typed objects.

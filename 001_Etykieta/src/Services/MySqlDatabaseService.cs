@@ -233,9 +233,9 @@ FROM zestaw_etykieta";
         /// It goes through ConnectionString, which is the same value as _connStr. GetString and
         /// GetInt32 throw if any of these columns is NULL, unlike the "as string" reads elsewhere.
         /// </summary>
-        public List<Etykieta.Models.LabelPreset> GetLabelPresetsList()
+        public List<LabelPreset> GetLabelPresetsList()
         {
-            var list = new List<Etykieta.Models.LabelPreset>();
+            var list = new List<LabelPreset>();
 
             using (var conn = new MySqlConnection(this.ConnectionString))
             {
@@ -253,7 +253,7 @@ FROM zestaw_etykieta";
                     {
                         while (rdr.Read())
                         {
-                            var it = new Etykieta.Models.LabelPreset
+                            list.Add(new LabelPreset
                             {
                                 Id = rdr.GetInt32("id"),
                                 Nazwa = rdr.GetString("nazwa"),
@@ -261,8 +261,7 @@ FROM zestaw_etykieta";
                                 WysokoscMm = rdr.GetInt32("wysokosc_mm"),
                                 Dpi = rdr.GetInt32("dpi"),
                                 PredkoscIps = rdr.GetInt32("predkosc_ips")
-                            };
-                            list.Add(it);
+                            });
                         }
                     }
                 }
@@ -350,8 +349,7 @@ SELECT LAST_INSERT_ID();";
             for (int i = 0; i < 15; i++) cmd.Parameters.AddWithValue("@t" + (i + 1), zd.Txt[i] ?? "");
             cmd.Parameters.AddWithValue("@data_do", zd.DataDoDni);
             cmd.Parameters.AddWithValue("@utworzono", zd.Utworzono);
-            var newId = Convert.ToInt32(cmd.ExecuteScalar());
-            return newId;
+            return Convert.ToInt32(cmd.ExecuteScalar());
         }
 
         public void UpdateZestawDanych(ZestawDanych zd)
@@ -447,8 +445,7 @@ SELECT LAST_INSERT_ID();";
             }
 
             conn.Open();
-            var newId = Convert.ToInt32(cmd.ExecuteScalar());
-            return newId;
+            return Convert.ToInt32(cmd.ExecuteScalar());
         }
 
         public DuplikatyZestawu SprawdzDuplikatyPluINazwa(int numerKlienta, string plu, string nazwa)

@@ -30,7 +30,7 @@ namespace Etykieta.Services
         {
             try
             {
-                PrintDialog pd = new System.Windows.Controls.PrintDialog();
+                PrintDialog pd = new PrintDialog();
                 // A cancelled dialog returns before any temporary file is created.
                 if (pd.ShowDialog() != true)
                     return;
@@ -52,7 +52,7 @@ namespace Etykieta.Services
             }
             catch (Exception ex)
             {
-                System.Windows.MessageBox.Show("Błąd podczas drukowania USB:\n" + ex.Message);
+                MessageBox.Show("Błąd podczas drukowania USB:\n" + ex.Message);
             }
         }
         /// <summary>
@@ -142,7 +142,7 @@ namespace Etykieta.Services
                     "Błąd drukarki RS232", MessageBoxButton.OK, MessageBoxImage.Error
                 );
             }
-            catch (System.IO.IOException ioEx)
+            catch (IOException ioEx)
             {
                 _log?.Log(level: "ERROR", source: "PRINT", eventName: "SerialPrintError",
                       message: ioEx.Message, details: new { portName = s.PortName, exception = ioEx.ToString() },
@@ -200,7 +200,7 @@ namespace Etykieta.Services
 
                 // Unlike the serial path, the text goes out as UTF-8, so non-ASCII characters
                 // become multi-byte sequences.
-                byte[] data = System.Text.Encoding.UTF8.GetBytes(content);
+                byte[] data = Encoding.UTF8.GetBytes(content);
 
                 // Wyślij
                 ns.Write(data, 0, data.Length);
@@ -234,14 +234,14 @@ namespace Etykieta.Services
                 if (dialog.ShowDialog() == true)
                 {
                     File.WriteAllText(dialog.FileName, zpl, Encoding.UTF8);
-                    System.Windows.MessageBox.Show("Zapisano wydruk do pliku:\n" + dialog.FileName, "Sukces");
+                    MessageBox.Show("Zapisano wydruk do pliku:\n" + dialog.FileName, "Sukces");
                     return true;
                 }
                 return false;
             }
             catch (Exception ex)
             {
-                System.Windows.MessageBox.Show("Błąd podczas zapisywania pliku:\n" + ex.Message, "Błąd");
+                MessageBox.Show("Błąd podczas zapisywania pliku:\n" + ex.Message, "Błąd");
                 return false;
             }
         }

@@ -28,9 +28,7 @@ namespace Etykieta.Services
         public SettingsService(IEventLogger? logger = null)
         {
             _log = logger;
-            // Sets the same path as the field initializer; the folder is created once, at
-            // construction.
-            _dir = Path.Combine(GetFolderPath(SpecialFolder.ApplicationData), "Etykieta");
+            // The folder is created once, at construction.
             EnsureDirectory();
         }
 
@@ -73,7 +71,7 @@ namespace Etykieta.Services
             {
                 _log?.Log("ERROR", "SETTINGS", "LoadFailed", ex.Message, new { file = JsonPath });
 
-                System.Windows.MessageBox.Show("Błąd odczytu settings.json:\n" + ex.Message);
+                MessageBox.Show("Błąd odczytu settings.json:\n" + ex.Message);
                 return new AppSettings();
             }
         }

@@ -165,7 +165,7 @@ namespace Etykieta.Services
                     // Takes the first run of digits in the Id, so "txt_2" maps to textBox_txt_2.
                     // An Id with no digits, such as "kod", maps to textBox_txt_0.
                     string tbName = $"textBox_txt_{ExtractNumber(f.Id)}";
-                    if (_root.FindName(tbName) is System.Windows.Controls.TextBox tb)
+                    if (_root.FindName(tbName) is TextBox tb)
                     {
                         tb.Visibility = f.Visible ? Visibility.Visible : Visibility.Collapsed;
                         tb.ToolTip = f.Label ?? f.Id;
