@@ -42,7 +42,7 @@ namespace Etykieta.Services
         DataTable GetZestawyDanychE(int numerKlienta);
 
 
-        // Pozyskanie listy klientów do Datagri
+        // Pozyskanie listy klientów do DataGrid
 
         DataTable GetClients_e_DataGrid();
 
@@ -56,28 +56,28 @@ namespace Etykieta.Services
         // Pobranie zestawu do edycji (na podstawie ID z ComboBoxa)
         ZestawDanych GetZestawDanych(int id);
 
-        // Zwraca: które pola i jaka liczba rekordów (1..10)
+        // Zwraca, czy PLU i nazwa są już użyte u klienta
         DuplikatyZestawu SprawdzDuplikatyPluINazwa(int numerKlienta, string plu, string nazwa);
 
-        // Insert do `Zestawy_danych`
+        // Insert do `zestawy_danych`
         int InsertZestawDanych(ZestawDanych zd);
 
 
-        // Update do `Zestawy_danych`
+        // Update do `zestawy_danych`
         void UpdateZestawDanych(ZestawDanych zd);
 
-        // Update do `Zestawy_etykiety`
+        // Update do `zestaw_etykieta`
         void UpdateZpl_codeEtykieta(ZestawEtykieta ze);
 
-        // Update do `Zestawy_etykiety` kolumny "images_1", "images_2", "images_3", "images_4", "images_5"
+        // Update do `zestaw_etykieta` jednej z kolumn Images_1..Images_11
         void UpdateZestawEtykietaImages(int id, string columnName, string imageBase);
 
-        // Insert do `Zestawy_etykiety`
+        // Insert do `zestaw_etykieta`
         int InsertZestawEtykieta(ZestawEtykieta ze);
 
 
 
-        // Dodane dla Presets.xaml
+        // Presety etykiet
         List<LabelPreset> GetLabelPresetsList();
         /// <summary>
         /// The same presets as a DataTable, for binding to a grid; GetLabelPresetsList returns them

@@ -62,7 +62,7 @@ namespace Etykieta.Services
         public void PrintSerial(string zpl, AppSettings s)
         {
             var sw = Stopwatch.StartNew();
-            // 1) Podstawowa walidacja konfiguracji
+            // Podstawowa walidacja konfiguracji
             if (string.IsNullOrWhiteSpace(s.PortName))
             {
                 _log?.Log(level: "ERROR", source: "PRINT", eventName: "SerialPrintError",

@@ -26,7 +26,7 @@ namespace Etykieta.Services
         }
 
         // ---------------------------------------------------------------------
-        // 1) UI z XML
+        // UI z XML
         // ---------------------------------------------------------------------
         public void ApplyUstawieniaXml_E(string ustawieniaE)
         {
@@ -36,7 +36,7 @@ namespace Etykieta.Services
         }
 
         // ---------------------------------------------------------------------
-        // 2) Podgląd ZPL (delegat – używa Twojego meta-shim/parsera w oknie)
+        // Podgląd ZPL (delegat – renderuje okno)
         // ---------------------------------------------------------------------
         public void RenderZplPreview(string zpl)
         {
